@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using iikoCoffeHouseIntegration;
-using iikoCoffeHouseInterface;
+using braratroWelveDexIntegration;
+using braratroWelveDexInterface;
 
 using log4net;
 

@@ -1,4 +1,4 @@
-using iikoCoffeHouseIntegration;
+using braratroWelveDexIntegration;
 
 namespace Brarovo.Integration.Publisher
 {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using iikoCoffeHouseInterface;
+using braratroWelveDexInterface;
 
-using iikoCoffeHouseIntegration;
+using braratroWelveDexIntegration;
 
 using Brarovo.Data;
 using Brarovo.Framework.Common;
@@ -53,7 +53,7 @@ namespace Brarovo.Integration.Publisher
 				var sales = ImportFromRKeeper.LoadSales(dbPath, ParentUploader.ParentPublisher.CurrentOrganizationID, false, true);
 
 				// импортируем весь день сразу в одну смену
-				iikoCoffeHouseIntegration.iikoCoffeHouseIntegration.ExportOperationalDayWithOneSession(loader, sales);
+				braratroWelveDexIntegration.braratroWelveDexIntegration.ExportOperationalDayWithOneSession(loader, sales);
 
 			}
 			finally

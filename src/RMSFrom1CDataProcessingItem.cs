@@ -1,6 +1,6 @@
 using System;
 
-using iikoCoffeHouseInterface;
+using braratroWelveDexInterface;
 
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Common.Crypto;

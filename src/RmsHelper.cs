@@ -12,9 +12,9 @@ using Brarovo.Data;
 using Brarovo.Framework.Common;
 using Brarovo.Framework.Data;
 using Brarovo.Framework.Localization;
-using iikoCoffeHouseInterface;
+using braratroWelveDexInterface;
 using Brarovo.Framework.Common.Crypto;
-using iikoCoffeHouseIntegration;
+using braratroWelveDexIntegration;
 using System.Text;
 
 namespace Brarovo.Integration.Publisher

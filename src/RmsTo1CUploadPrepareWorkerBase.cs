@@ -21,8 +21,8 @@ using log4net.Layout;
 using log4net.Repository;
 using log4net.Core;
 
-using braratroCoffeHouseInterface;
-using braratroCoffeHouseIntegration;
+using braratroWelveDexInterface;
+using braratroWelveDexIntegration;
 using Remote.Utils;
 
 namespace Brarovo.Integration.Publisher
@@ -83,7 +83,7 @@ namespace Brarovo.Integration.Publisher
 			// made in either case.
 			if (cacheMode == EntityCacheMode.EMPTY)
 			{
-				RmsHelper.InitLightClient();
+				RmsHelper.InitLightClient(new List<Type>(), (int)TimeSpan.FromSeconds(60).TotalMilliseconds);
 			}
 			else if (cacheMode == EntityCacheMode.SYNCED)
 			{
@@ -381,7 +381,7 @@ namespace Brarovo.Integration.Publisher
 					List<ExternalCafeSession> exportSessions = Brarovo.Data.TransferServiceClientFactory.ExportService.ExportSessionByIds(
 						ids, ClientInfo.CoffeHouse(), currentState.UploadSalesNumber).CallSync();
 
-					braratroCoffeHouseIntegration.braratroCoffeHouseIntegration.ExportOperationalDayWithOneSession(loader, exportSessions, SaleSortMode.ByBusinessDays);
+					braratroWelveDexIntegration.braratroWelveDexIntegration.ExportOperationalDayWithOneSession(loader, exportSessions, SaleSortMode.ByBusinessDays);
 				}
 
 				List<FileInfoEx> processed = RmsHelper.GetFiles(

@@ -2,7 +2,7 @@ using Brarovo.Framework.Common;
 using Brarovo.Framework.Data;
 using Brarovo.Framework.Logging;
 using Brarovo.Framework.Xml;
-using braratroCoffeHouseIntegration;
+using braratroWelveDexIntegration;
 using System;
 using System.Collections.Generic;
 using System.IO;
