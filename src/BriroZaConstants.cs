@@ -6,7 +6,7 @@ namespace Brarovo.Integration.Publisher
 	{
 		public const string _1C_TO_RMS_STAFF_FILE_NAME = "CH_IIKO_ST.xml";
 
-		public const string _1C_TO_RMS_MENU_FILE_NAME = "CH_IIKO_MN.xml";
+		public const string _1C_TO_RMS_MENU_FILE_NAME = "CH_BRARATRO_MN.xml";
 
 		/// <summary>
 		/// Kept only so existing references still compile; new code uses the sales and timesheet

@@ -136,9 +136,8 @@ namespace Brarovo.Integration.Publisher
 
 		public static ICollection<TreeMenuChangeDocument> ListAllDepartmentDocumentsByDate(DateTime dateFrom, DateTime dateTo, Department department)
 		{
-			// The interval always ends at DateTime.Now; the dateTo argument does not limit it.
 			return ServiceClientFactory.DepartmentService.GetMenuChangeDocumentsByDepartmentAndDate(
-				new DateInterval(dateFrom, DateTime.Now),
+				new DateInterval(dateFrom, dateTo),
 				new HashSet<DepartmentEntity> { department }
 				).CallSync();
 		}

@@ -59,9 +59,9 @@ namespace Brarovo.Integration.Publisher
 			finally
 			{
 				XMLHelper.Crypter = oldCrypter;
+				// Unlocked whether or not the export succeeds.
+				this.EnsureLockedState(RKeeperTo1CUploadPrepareWorker.LockedSate.UNLOCKED);
 			}
-			// Reached only when the export succeeds, so an exception leaves users locked.
-			this.EnsureLockedState(RKeeperTo1CUploadPrepareWorker.LockedSate.UNLOCKED);
 		}
 
 		public override IXmlStored CreateSettings()

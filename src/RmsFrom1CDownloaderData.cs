@@ -85,7 +85,7 @@ namespace Brarovo.Integration.Publisher
 
 		public void Save(XmlNode settingsNode)
 		{
-			settingsNode.SetAttribute("cryptOnPublish", CryptOnPublish.ToString());
+			settingsNode.SetNode("_1CFromRmsDownloaderDataProcessorSettings").SetAttribute("cryptOnPublish", CryptOnPublish.ToString());
 		}
 
 		#endregion
@@ -129,7 +129,7 @@ namespace Brarovo.Integration.Publisher
 		void IXmlStored.Save(XmlNode settingsNode)
 		{
 			var main = settingsNode.SetNode("rmsTo1CUploadPrepareWorkerSettings");
-			settingsNode.SetAttribute("autoCorrectIds", AutoCorrectIds.ToString());
+			main.SetAttribute("autoCorrectIds", AutoCorrectIds.ToString());
 			main = main.SetNode("braratroRMSConnection");
 			RmsConnection.Save(main);
 		}
@@ -165,7 +165,7 @@ namespace Brarovo.Integration.Publisher
 
 		public void Save(XmlNode settingsNode)
 		{
-			settingsNode.SetAttribute("exportFolder", ExportFolder);
+			settingsNode.SetNode("_1CToRmsUploadPrepareWorkerSettings").SetAttribute("exportFolder", ExportFolder);
 		}
 
 		#endregion
@@ -234,8 +234,8 @@ namespace Brarovo.Integration.Publisher
 
 		public void Save(XmlNode settingsNode)
 		{
-			settingsNode.SetNode("rKeeperFromChainDownloaderDataProcessorSettings");
-			settingsNode.SetAttribute("alertRecipients", AlertRecipients);
+			var main = settingsNode.SetNode("rKeeperFromChainDownloaderDataProcessorSettings");
+			main.SetAttribute("alertRecipients", AlertRecipients);
 		}
 
 		#endregion
@@ -320,6 +320,7 @@ namespace Brarovo.Integration.Publisher
 				RmsHelper.InitBlindClient(true);
 
 			RmsHelper.ConnectToRms(Settings.RmsConnection);
+			OperationalDayManager.INSTANCE.StateChange += OnOperationalDayManagerStateChange;
 
 			// Responses are sent by OnItemProcessed, not by the downloader default callback.
 			ParentDownloader.OverrideDefaultCallback = true;
@@ -335,6 +336,7 @@ namespace Brarovo.Integration.Publisher
 		/// </summary>
 		public override void CleanUp()
 		{
+			OperationalDayManager.INSTANCE.StateChange -= OnOperationalDayManagerStateChange;
 			base.CleanUp();
 			RmsHelper.DisconnectFromRms();
 		}

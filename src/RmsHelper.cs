@@ -178,11 +178,11 @@ namespace Brarovo.Integration.Publisher
 
 		public static void DisconnectFromRms()
 		{
-			// RmsConnected is not reset here, so a later ConnectToRms call returns early without
-			// reconnecting.
+			// RmsConnected is reset, so a later ConnectToRms call connects again.
 			if (RmsConnected)
 			{
 				ServerSession.Disconnect();
+				RmsConnected = false;
 			}
 		}
 

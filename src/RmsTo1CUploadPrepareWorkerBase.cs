@@ -51,13 +51,14 @@ namespace Brarovo.Integration.Publisher
 
 		/// <summary>
 		/// Returns the revision to export from: the last peer-confirmed one, or the processed one
-		/// if none is confirmed yet. On first run the processed revision is seeded with the current
-		/// one, so the first export starts at "now" and not from zero.
+		/// if none is confirmed yet. On first run the processed and confirmed revisions are seeded with
+		/// the current one, so the first export starts at "now" and not from zero, and waits for no
+		/// confirmation of what was never sent.
 		/// </summary>
 		protected int BeforeExport(string exportData, out int lastProcessedRevision)
 		{
 			if (!CurrentState.LastProcessedRevision.HasValue)
-				CurrentState.LastProcessedRevision = GetCurrentRevision();
+				CurrentState.LastProcessedRevision = CurrentState.LastAcceptedByPeerRevision = GetCurrentRevision();
 			lastProcessedRevision = CurrentState.LastProcessedRevision.Value;
 			int exportFromRevision = CurrentState.LastAcceptedByPeerRevision ?? lastProcessedRevision;
 
@@ -91,6 +92,7 @@ namespace Brarovo.Integration.Publisher
 			}
 
 			RmsHelper.ConnectToRms(Settings.RmsConnection);
+			OperationalDayManager.INSTANCE.StateChange += OnOperationalDayManagerStateChange;
 		}
 
 		public override void InitializeOrganization(string organizationID)
@@ -100,6 +102,7 @@ namespace Brarovo.Integration.Publisher
 
 		public override void CleanUp()
 		{
+			OperationalDayManager.INSTANCE.StateChange -= OnOperationalDayManagerStateChange;
 			base.CleanUp();
 			RmsHelper.DisconnectFromRms();
 		}

@@ -387,7 +387,6 @@ namespace Brarovo.Integration
 					string organizationID = publisher.OrganizationIDs.FirstOrDefault(id => name.StartsWith(id + "_"));
 					if (organizationID == null)
 						continue;
-					Directory.CreateDirectory(Settings.LocalDir);
 					File.Move(path, Path.Combine(Settings.LocalDir, name), true);
 					publisher.Report("received " + name);
 					publisher.EnterToOperation();
@@ -508,6 +507,8 @@ namespace Brarovo.Integration
 		{
 			Directory.CreateDirectory(TransportFolder);
 			Directory.CreateDirectory(LocalTempFolderAbsolutePath);
+			if (Worker is Downloader downloader)
+				Directory.CreateDirectory(downloader.Settings.LocalDir);
 			if (PublisherSettings.UseDuplexConnection)
 				Worker.ResponseTransmitter = new ResponseTransmitter(TransportFolder);
 			XMLHelper.Crypter = Crypter;
