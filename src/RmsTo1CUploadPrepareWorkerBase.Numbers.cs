@@ -1,3 +1,5 @@
+using System;
+
 using Brarovo.Framework.Common;
 using Brarovo.StoreHouseInterface;
 
@@ -11,18 +13,7 @@ namespace Brarovo.Integration.Publisher
 		public void ExportNumbers()
 		{
 			LOG.Info("ExportNumbers");
-			RmsHelper.ConnectToRms(Settings.RmsConnection);
-
-			MappingSHExport mappingSHExport = new MappingSHExport();
-			try
-			{
-				mappingSHExport.InitExport(ShExportWarningsMode.DEFAULT);
-				mappingSHExport.ExportNumbersFromRms();
-			}
-			finally
-			{
-				mappingSHExport.EndExport();
-			}
+			WithMapping(mappingSHExport => mappingSHExport.ExportNumbersFromRms());
 		}
 
 		/// <summary>
@@ -32,15 +23,26 @@ namespace Brarovo.Integration.Publisher
 		public void ImportNumbers()
 		{
 			LOG.Info("ImportNumbers");
+			WithMapping(mappingSHExport =>
+			{
+				mappingSHExport.ImportNumbersToRms();
+				if (!mappingSHExport.TestBeforExportMenuToRms(Settings.AutoCorrectIds))
+					throw new BrarovoException("Menu numbers are not unique");
+			});
+		}
+
+		/// <summary>
+		/// Connects, then opens the mapping for the work and ends it even when the work throws.
+		/// </summary>
+		private void WithMapping(Action<MappingSHExport> work)
+		{
 			RmsHelper.ConnectToRms(Settings.RmsConnection);
 
 			MappingSHExport mappingSHExport = new MappingSHExport();
 			try
 			{
 				mappingSHExport.InitExport(ShExportWarningsMode.DEFAULT);
-				mappingSHExport.ImportNumbersToRms();
-				if (!mappingSHExport.TestBeforExportMenuToRms(Settings.AutoCorrectIds))
-					throw new BrarovoException("Menu numbers are not unique");
+				work(mappingSHExport);
 			}
 			finally
 			{
