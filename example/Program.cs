@@ -12,6 +12,7 @@ using log4net.Core;
 using log4net.Layout;
 using Brarovo.Framework.Common.Crypto;
 using Brarovo.Framework.RmsServer;
+using Brarovo.StoreHouseInterface;
 using Brarovo.Integration.Publisher;
 
 namespace Brarovo.Integration.Example
@@ -27,6 +28,7 @@ namespace Brarovo.Integration.Example
   export-numbers PUBLISHER             the server's menu numbers into the StoreHouse mapping
   import-numbers PUBLISHER             the mapping's menu numbers into the server
   rkeeper PUBLISHER DATABASE           write the RKeeper database's sales as sale files
+  import-sales PUBLISHER DATABASE ORGANIZATION  import the organization's RKeeper sales into the server
   close-session NUMBER                 close a session in the server store, publishers running
   seal PUBLISHER PLAIN CONTAINER       write a plain file as a container with the publisher's key";
 
@@ -102,12 +104,15 @@ namespace Brarovo.Integration.Example
 						break;
 					case "rkeeper":
 						((IRKeeperTo1CUploadPrepareWorker)publisher.DataProcessor).UploadSales(args[3]);
-						Console.WriteLine("sale files written");
+						break;
+					case "import-sales":
+						ChainHelper.ImportSales(ImportFromRKeeper.LoadSales(args[3], args[4], false, true));
 						break;
 					default:
 						Console.WriteLine(USAGE);
 						return 1;
 				}
+				Console.WriteLine(command + " done");
 			}
 			finally
 			{
