@@ -529,7 +529,7 @@ namespace Brarovo.Data
 	{
 		public ServiceCall<bool> CreateExportedToKUTZUPEvent(bool ok, string message)
 		{
-			return new ImportService().CreateEvent("exportedToKUTZUP", ok, message);
+			return TransferServiceClientFactory.ImportService.CreateEvent("exportedToKUTZUP", ok, message);
 		}
 	}
 

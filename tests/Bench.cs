@@ -94,6 +94,7 @@ namespace Brarovo.Integration.Publisher.Tests
 		{
 			foreach (var publisher in started.ToArray())
 				publisher.Stop();
+			Directory.Delete(Root, true);
 		}
 
 		public static ExternalCafeSession Session(int number, DateTime opened, DateTime? closed, int revision)
