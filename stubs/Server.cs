@@ -307,6 +307,16 @@ namespace Brarovo.Data
 		public static ClientInfo ChainRms() => new ClientInfo { Name = "ChainRms" };
 	}
 
+	internal static class ServiceCall
+	{
+		/// <summary>Changes the store and answers that it did.</summary>
+		internal static ServiceCall<bool> Change(Action<StoreData> change)
+		{
+			RmsStore.Change(d => { change(d); return true; });
+			return new ServiceCall<bool>(true);
+		}
+	}
+
 	/// <summary>A service answer, taken with CallSync.</summary>
 	public class ServiceCall<T>
 	{
@@ -537,8 +547,7 @@ namespace Brarovo.Data
 	{
 		public ServiceCall<bool> CreateSynchroEntity(ByValue<SynchroEntity> synchroEntity)
 		{
-			RmsStore.Change(d => { d.Synchronizations.Add(synchroEntity.Value); return true; });
-			return new ServiceCall<bool>(true);
+			return ServiceCall.Change(d => d.Synchronizations.Add(synchroEntity.Value));
 		}
 	}
 
@@ -547,9 +556,8 @@ namespace Brarovo.Data
 		public ServiceCall<bool> SetUnloadNow(List<Department> departments, bool unloadNow)
 		{
 			var ids = departments.Select(d => d.DepartmentId).ToList();
-			RmsStore.Change(d => { d.Departments.Where(x => ids.Contains(x.DepartmentId)).ToList().ForEach(x => x.UnloadNow = unloadNow); return true; });
 			departments.ForEach(x => x.UnloadNow = unloadNow);
-			return new ServiceCall<bool>(true);
+			return ServiceCall.Change(d => d.Departments.Where(x => ids.Contains(x.DepartmentId)).ToList().ForEach(x => x.UnloadNow = unloadNow));
 		}
 	}
 
@@ -648,45 +656,35 @@ namespace Brarovo.Data
 	{
 		public ServiceCall<bool> CreateEvent(string type, bool ok = true, string message = null, string sourceFileName = null)
 		{
-			RmsStore.Change(d =>
-			{
-				d.Events.Add(new ServerEvent { Type = type, Ok = ok, Message = message, SourceFileName = sourceFileName, Date = DateTime.Now });
-				return true;
-			});
-			return new ServiceCall<bool>(true);
+			return ServiceCall.Change(d => d.Events.Add(new ServerEvent { Type = type, Ok = ok, Message = message, SourceFileName = sourceFileName, Date = DateTime.Now }));
 		}
 
 		public ServiceCall<bool> ImportAnnouncements(ClientInfo clientInfo, List<Announcement> announcements, ImportType importType)
 		{
-			RmsStore.Change(d => Import(d.Announcements, announcements, importType));
-			return new ServiceCall<bool>(true);
+			return ServiceCall.Change(d => Import(d.Announcements, announcements, importType));
 		}
 
 		public ServiceCall<bool> ImportIncentivePrograms(ClientInfo clientInfo, List<IncentiveProgram> programs, ImportType importType)
 		{
-			RmsStore.Change(d => Import(d.IncentivePrograms, programs, importType));
-			return new ServiceCall<bool>(true);
+			return ServiceCall.Change(d => Import(d.IncentivePrograms, programs, importType));
 		}
 
-		private static bool Import<T>(List<T> target, List<T> items, ImportType importType)
+		private static void Import<T>(List<T> target, List<T> items, ImportType importType)
 		{
 			if (importType == ImportType.REPLACE)
 				target.Clear();
 			target.AddRange(items);
-			return true;
 		}
 
 		/// <summary>Keeps the sessions; with overwrite, a kept session of the same id is replaced.</summary>
 		public ServiceCall<bool> ImportExternalSalesData(List<ExternalCafeSession> sessions, bool overwrite)
 		{
-			RmsStore.Change(d =>
+			return ServiceCall.Change(d =>
 			{
 				if (overwrite)
 					d.ExternalSales.RemoveAll(s => sessions.Any(n => n.Id == s.Id));
 				d.ExternalSales.AddRange(sessions);
-				return true;
 			});
-			return new ServiceCall<bool>(true);
 		}
 	}
 }
