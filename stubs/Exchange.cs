@@ -250,14 +250,14 @@ namespace braratroWelveDexIntegration
 			menu.DepartmentId = pointOfSaleId;
 			menu.Date = date;
 			menu.IsEmergency = isEmergency;
-			RmsStore.Change(d => { d.ImportedMenus.Add(menu); return true; });
+			RmsStore.Change(d => d.ImportedMenus.Add(menu));
 		}
 
 		/// <summary>The staff of the file replaces the server's staff.</summary>
 		public static void ImportStaffFromZUP(iLoader loader, DateTime date, string pointOfSaleId, bool isEmergency)
 		{
 			var staff = iLoader.LoadFile<Staff>(Path.Combine(loader.XmlLoadPath, FileItem.MakeFileName(pointOfSaleId, date, FileType.STAFF, isEmergency)));
-			RmsStore.Change(d => { d.Employees = staff.Employees; return true; });
+			RmsStore.Change(d => { d.Employees = staff.Employees; });
 		}
 	}
 }

@@ -89,6 +89,11 @@ namespace Brarovo.Framework.RmsServer
 			}
 		}
 
+		public static void Change(Action<StoreData> change)
+		{
+			Change(d => { change(d); return true; });
+		}
+
 		/// <summary>Closes the open session of that number and raises the state-change event.</summary>
 		public static void CloseSession(int sessionNumber)
 		{
@@ -312,7 +317,7 @@ namespace Brarovo.Data
 		/// <summary>Changes the store and answers that it did.</summary>
 		internal static ServiceCall<bool> Change(Action<StoreData> change)
 		{
-			RmsStore.Change(d => { change(d); return true; });
+			RmsStore.Change(change);
 			return new ServiceCall<bool>(true);
 		}
 	}

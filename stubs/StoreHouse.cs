@@ -74,7 +74,6 @@ namespace Brarovo.StoreHouseInterface
 					if (number != null)
 						product.Number = number.Number;
 				}
-				return true;
 			});
 		}
 
