@@ -201,9 +201,9 @@ namespace Brarovo.Integration.Publisher
 				foreach (string fileName in files)
 				{
 					var shortFileName = Path.GetFileName(fileName);
-					// File names must begin with the organization ID; for example, with ID "12",
-					// "12_sale.dat" is kept and "34_sale.dat" is skipped.
-					if (!shortFileName.StartsWith(organizationID))
+					// File names must begin with the organization ID and "_"; for example, with ID "12",
+					// "12_sale.dat" is kept and "34_sale.dat" and "123_sale.dat" are skipped.
+					if (!shortFileName.StartsWith(organizationID + "_"))
 					{
 						
 						Log.WarnFormat("File {0} have another organization", shortFileName);
