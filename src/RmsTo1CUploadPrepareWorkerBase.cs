@@ -382,7 +382,7 @@ namespace Brarovo.Integration.Publisher
 					// Assumes every session has an Id; a null Id throws here.
 					List<Guid> ids = sessions.Select(i => i.Id.Value).ToList();
 					List<ExternalCafeSession> exportSessions = Brarovo.Data.TransferServiceClientFactory.ExportService.ExportSessionByIds(
-						ids, ClientInfo.CoffeHouse(), currentState.UploadSalesNumber).CallSync();
+						ids, ClientInfo.CoffeHouse(), ParentUploader.ParentPublisher.GetLocalState<RmsTo1CUploadPrepareWorkerBaseLocalState>().UploadSalesNumber).CallSync();
 
 					braratroWelveDexIntegration.braratroWelveDexIntegration.ExportOperationalDayWithOneSession(loader, exportSessions, SaleSortMode.ByBusinessDays);
 				}
@@ -435,6 +435,7 @@ namespace Brarovo.Integration.Publisher
 			LOG.DebugFormat("UpdateExportConfig: {0}", startExportFromDate);
 			
 			int exportFromRevision = GetRevisionByDate(startExportFromDate);
+			currentState = ParentUploader.ParentPublisher.GetLocalState<RmsTo1CUploadPrepareWorkerBaseLocalState>();
 			currentState.LastAcceptedByPeerRevision = exportFromRevision;
 			currentState.LastProcessedRevision = exportFromRevision;
 

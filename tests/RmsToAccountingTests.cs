@@ -162,6 +162,26 @@ namespace Brarovo.Integration.Publisher.Tests
 		}
 
 		[Fact]
+		public void ManualExportsWorkBeforeAnyScheduledUpload()
+		{
+			using (var bench = new Bench(Store()))
+			{
+				var (sender, receiver) = Pair(bench, typeof(RmsTo1CUploadPrepareWorkerSales), typeof(_1CFromRmsDownloaderDataProcessorSales));
+				sender.OrganizationIDs.Clear();
+				bench.Start(sender, receiver);
+				sender.OrganizationIDs.Add("100");
+				sender.CurrentOrganizationID = "100";
+				var worker = (IRmsTo1CUploadPrepareWorkerBase)sender.DataProcessor;
+
+				Dictionary<string, byte[]> data;
+				worker.DoExportDirect(worker.GetAllSessions().Where(s => s.Session.SessionNumber == 2).ToList(), true, out data, false);
+				Assert.Single(data);
+				Assert.Equal(1, worker.UpdateExportConfig(DateTime.Today.AddDays(-2)));
+				Assert.Equal(1, Containers(bench));
+			}
+		}
+
+		[Fact]
 		public void MenuNumbersGoIntoTheMappingAndBackUniqueOrNotAtAll()
 		{
 			var store = new StoreData { DepartmentId = "100" };
