@@ -79,8 +79,8 @@ namespace Brarovo.Integration.Publisher
 				{
 					foreach (FileInfoEx item in files)
 					{
-						// A failed copy is logged and skipped so the remaining files are still
-						// delivered; existing files with the same name are overwritten.
+						// A failed copy is logged and rethrown, so the container is not confirmed;
+						// existing files with the same name are overwritten.
 						try
 						{
 							string destFileName = Path.Combine(ParentDownloader.Settings.LocalDir, Path.GetFileName(item.Name));
@@ -89,6 +89,7 @@ namespace Brarovo.Integration.Publisher
 						catch (Exception ex)
 						{
 							LoadableDataProcessor.LOG.ErrorFormat("Cannot copy file: {0}, error: {1}", item.Name, ex);
+							throw;
 						}
 					}
 				}

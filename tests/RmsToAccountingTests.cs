@@ -182,6 +182,22 @@ namespace Brarovo.Integration.Publisher.Tests
 		}
 
 		[Fact]
+		public void AFileThatCannotBeDeliveredIsNotConfirmed()
+		{
+			using (var bench = new Bench(Store()))
+			{
+				var (sender, receiver) = Pair(bench, typeof(RmsTo1CUploadPrepareWorkerSales), typeof(_1CFromRmsDownloaderDataProcessorSales));
+				bench.Start(sender, receiver);
+				Directory.CreateDirectory(bench.At("receiver-local/100_" + Day(0) + "_sale.dat"));
+				RmsStore.CloseSession(3);
+				Bench.Exchange(sender, receiver);
+
+				Assert.Equal(0, Bench.State<_1CFromRmsDownloaderDataProcessorLocalState>(receiver).LastAcceptedRevision);
+				Assert.Equal(3, Bench.State<RmsTo1CUploadPrepareWorkerBaseLocalState>(sender).LastAcceptedByPeerRevision);
+			}
+		}
+
+		[Fact]
 		public void MenuNumbersGoIntoTheMappingAndBackUniqueOrNotAtAll()
 		{
 			var store = new StoreData { DepartmentId = "100" };
