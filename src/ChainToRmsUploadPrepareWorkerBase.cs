@@ -152,10 +152,11 @@ namespace Brarovo.Integration.Publisher
 					}
 				}
 			}
-			catch
+			catch (Exception exportEx)
 			{
-				// Any error is recorded as a failed synchronisation and not rethrown, so the
-				// method then returns null.
+				// Any error is logged and recorded as a failed synchronisation and not rethrown, so
+				// the method then returns null.
+				LOG.Error("Failed to export data.", exportEx);
 				try
 				{
 					//сохраняем информацию об ошибке в базе данных
