@@ -38,7 +38,7 @@ namespace Brarovo.Integration.Publisher
 		{
 			// The return value is ignored, so the export still runs if the lock could not be set
 			// after all retries.
-			this.EnsureLockedState(RKeeperTo1CUploadPrepareWorker.LockedSate.LOCKED);
+			this.EnsureLockedState(LockedSate.LOCKED);
 			var oldCrypter = XMLHelper.Crypter;
 			try
 			{
@@ -60,20 +60,20 @@ namespace Brarovo.Integration.Publisher
 			{
 				XMLHelper.Crypter = oldCrypter;
 				// Unlocked whether or not the export succeeds.
-				this.EnsureLockedState(RKeeperTo1CUploadPrepareWorker.LockedSate.UNLOCKED);
+				this.EnsureLockedState(LockedSate.UNLOCKED);
 			}
 		}
 
 		public override IXmlStored CreateSettings()
 		{
-			return (IXmlStored) new RKeeperTo1CUploadPrepareWorkerSettings();
+			return new RKeeperTo1CUploadPrepareWorkerSettings();
 		}
 
 		public override void Initialize(IXmlStored settingsObj)
 		{
 			EntitiesRegistry.RegisterClasses();
 			TransferEntitiesRegistry.RegisterClasses();
-			EntityManager.EntitiesProviderFactory = (IEntitiesProviderFactory) new RmsEntitiesProviderFactory();
+			EntityManager.EntitiesProviderFactory = new RmsEntitiesProviderFactory();
 			this.settings = settingsObj as RKeeperTo1CUploadPrepareWorkerSettings;
 		}
 
@@ -85,19 +85,19 @@ namespace Brarovo.Integration.Publisher
 				// The state is saved in the outer finally even when building the archive fails, so
 				// LastProcessed reflects the latest scan.
 				state = ParentUploader.ParentPublisher.GetLocalState<RKeeperTo1CUploadPrepareWorkerLocalState>();
-				string fn = Path.Combine(ParentUploader.ParentPublisher.LocalTempFolderAbsolutePath, Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
-				RmsHelper.CreateTempFolder(fn);
+				string tempFolder = Path.Combine(ParentUploader.ParentPublisher.LocalTempFolderAbsolutePath, Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
+				RmsHelper.CreateTempFolder(tempFolder);
 				try
 				{
-					if (this.CheckForExport(state, fn, ParentUploader.ParentPublisher.CurrentOrganizationID))
-						return Zip1251.ZipDirInMem(fn);
+					if (this.CheckForExport(state, tempFolder, ParentUploader.ParentPublisher.CurrentOrganizationID))
+						return Zip1251.ZipDirInMem(tempFolder);
 					return null;
 				}
 				finally
 				{
 					// The temp folder is removed after zipping, because the archive is already
 					// held in memory.
-					RmsHelper.DeleteTempFolder(fn);
+					RmsHelper.DeleteTempFolder(tempFolder);
 				}
 			}
 			finally
@@ -150,11 +150,11 @@ namespace Brarovo.Integration.Publisher
 		{
 			// Tries up to 10 times, 5000 ms apart, so it blocks about 50 seconds at most before
 			// returning false.
-			for (int index = 0; index < 10; ++index)
+			for (int index = 0; index < CONNECT_RETRY_LIMIT; ++index)
 			{
-				if (this.ParentUploader.ParentPublisher.SetUserLock(state == RKeeperTo1CUploadPrepareWorker.LockedSate.LOCKED))
+				if (this.ParentUploader.ParentPublisher.SetUserLock(state == LockedSate.LOCKED))
 					return true;
-				Thread.Sleep(5000);
+				Thread.Sleep(CONNECT_PAUSE_IN_MS);
 			}
 			return false;
 		}
