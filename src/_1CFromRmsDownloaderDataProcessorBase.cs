@@ -20,7 +20,7 @@ namespace Brarovo.Integration.Publisher
 
 		public override void Initialize(IXmlStored settingsObj)
 		{
-			Settings = (settingsObj as _1CFromRmsDownloaderDataProcessorSettings);
+			Settings = settingsObj as _1CFromRmsDownloaderDataProcessorSettings;
 		}
 
 		/// <summary>
@@ -30,9 +30,9 @@ namespace Brarovo.Integration.Publisher
 		public override void ProcessCryptoContainerMetaData(string metadata)
 		{
 			string oid;
-			object obj;
-			GetOrganizationAndLocalStateFromMetadata(metadata, out oid, out obj);
-			RmsTo1CUploadPrepareWorkerBaseLocalState rmsTo1CUploadPrepareWorkerBaseLocalState = (RmsTo1CUploadPrepareWorkerBaseLocalState)obj;
+			object senderState;
+			GetOrganizationAndLocalStateFromMetadata(metadata, out oid, out senderState);
+			RmsTo1CUploadPrepareWorkerBaseLocalState rmsTo1CUploadPrepareWorkerBaseLocalState = (RmsTo1CUploadPrepareWorkerBaseLocalState)senderState;
 			if (!rmsTo1CUploadPrepareWorkerBaseLocalState.LastProcessedRevision.HasValue)
 			{
 				throw new BrarovoException("Revision must be specified for downloaded data");
@@ -60,18 +60,18 @@ namespace Brarovo.Integration.Publisher
 		/// </summary>
 		public override void ProcessData(byte[] data)
 		{
-			string text = Path.Combine(ParentDownloader.ParentPublisher.LocalTempFolderAbsolutePath, Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
+			string tempFolder = Path.Combine(ParentDownloader.ParentPublisher.LocalTempFolderAbsolutePath, Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
 			try
 			{
-				RmsHelper.CreateTempFolder(text);
-				Zip1251.ExtractZipFile(data, text);
-				List<FileInfoEx> files = RmsHelper.GetFiles(RmsHelper.RmsTo1CFilesMasks, ParentDownloader.ParentPublisher.CurrentOrganizationID, text);
+				RmsHelper.CreateTempFolder(tempFolder);
+				Zip1251.ExtractZipFile(data, tempFolder);
+				List<FileInfoEx> files = RmsHelper.GetFiles(RmsHelper.RmsTo1CFilesMasks, ParentDownloader.ParentPublisher.CurrentOrganizationID, tempFolder);
 				if (Settings.CryptOnPublish)
 				{
 					// Only a warning: CryptAndPublish is still called with the empty list.
 					if (files.Count == 0)
 					{
-						LoadableDataProcessor.LOG.WarnFormat("Not found files for organization '{0}'. Nothing to publish.", ParentDownloader.ParentPublisher.CurrentOrganizationID);
+						LOG.WarnFormat("Not found files for organization '{0}'. Nothing to publish.", ParentDownloader.ParentPublisher.CurrentOrganizationID);
 					}
 					RmsHelper.CryptAndPublish(files, ParentDownloader.Settings.LocalDir, ParentDownloader.ParentPublisher.Crypter, GetType());
 				}
@@ -88,7 +88,7 @@ namespace Brarovo.Integration.Publisher
 						}
 						catch (Exception ex)
 						{
-							LoadableDataProcessor.LOG.ErrorFormat("Cannot copy file: {0}, error: {1}", item.Name, ex);
+							LOG.ErrorFormat("Cannot copy file: {0}, error: {1}", item.Name, ex);
 							throw;
 						}
 					}
@@ -96,7 +96,7 @@ namespace Brarovo.Integration.Publisher
 			}
 			finally
 			{
-				RmsHelper.DeleteTempFolder(text);
+				RmsHelper.DeleteTempFolder(tempFolder);
 			}
 		}
 	}
