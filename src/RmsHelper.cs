@@ -219,8 +219,7 @@ namespace Brarovo.Integration.Publisher
 
 					var fileInfo = new FileInfo(fileName);
 
-					FileInfoEx ex = new FileInfoEx(fileName, fileInfo.Length, fileInfo.LastWriteTime, fileItem.ToString());
-					result.Add(ex);
+					result.Add(new FileInfoEx(fileName, fileInfo.Length, fileInfo.LastWriteTime, fileItem.ToString()));
 				}
 			}
 
@@ -245,7 +244,7 @@ namespace Brarovo.Integration.Publisher
 		{
 			// The folder name "Unprocesed" must match exactly what other readers of this folder
 			// expect.
-			string destFolder = isProcessed ? "Processed" : "Unprocesed";
+			string destFolder = isProcessed ? BriroZaConstants.PROCESSED_FOLDER : BriroZaConstants.UNPROCESSED_FOLDER;
 			destFolder = Path.Combine(rootFolder, destFolder);
 			if (!Directory.Exists(destFolder))
 			{
@@ -343,9 +342,9 @@ namespace Brarovo.Integration.Publisher
 				if (!CryptoContainerHelper.ReadContainer(fileInfo.Name, out containerInfo, out errorDescription))
 					throw new BrarovoException(errorDescription);
 
-				var encryptedData = crypter.DecryptData(containerInfo.Data);
+				var decryptedData = crypter.DecryptData(containerInfo.Data);
 
-				File.WriteAllBytes(Path.Combine(tempDir, Path.GetFileName(fileInfo.Name)), encryptedData);
+				File.WriteAllBytes(Path.Combine(tempDir, Path.GetFileName(fileInfo.Name)), decryptedData);
 			}
 
 			return Zip1251.ZipDirInMem(tempDir);
