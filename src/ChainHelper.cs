@@ -64,10 +64,10 @@ namespace Brarovo.Integration.Publisher
 		/// </summary>
 		public static Department GetDepartmentForOrganizationId(string organizationId)
 		{
-			// The comparison ignores case; a match compares Compare's result with zero.
+			// The comparison ignores case.
 			foreach (var department in EntityManager.INSTANCE.GetAllNotDeleted<Department>())
 			{
-				if (string.Compare(department.DepartmentId, organizationId, true) == default(Byte))
+				if (string.Compare(department.DepartmentId, organizationId, true) == 0)
 					return department;
 			}
 

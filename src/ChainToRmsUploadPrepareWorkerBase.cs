@@ -199,7 +199,7 @@ namespace Brarovo.Integration.Publisher
 				{
 					processingDate = response.GetTag<RKeeperFromChainDataProcessingItem>().LastTryingDate;
 				}
-				else if ((CashSystem.IIKORMS == department.CashSystem))
+				else if (CashSystem.IIKORMS == department.CashSystem)
 				{
 					processingDate = response.GetTag<RMSFrom1CDataProcessingItem>().ProcessingDate;
 				}
