@@ -110,9 +110,9 @@ namespace Brarovo.Integration.Publisher
 		/// <summary>
 		/// Not wrapped in try/catch, so it throws if Init has not been called.
 		/// </summary>
-		public static void LogTimeSheet(int @from, int? to, int number)
+		public static void LogTimeSheet(int from, int? to, int number)
 		{
-			historyLog.InfoFormat("Export TimeSheet, from: {0}, to: {1}, number: {2}", @from, to, number);
+			historyLog.InfoFormat("Export TimeSheet, from: {0}, to: {1}, number: {2}", from, to, number);
 		}
 
 		public static void LogSales(IList<Brarovo.Data.ExternalCafeSession> sessions, int from, int? to)

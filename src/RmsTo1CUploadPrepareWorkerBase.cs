@@ -307,9 +307,9 @@ namespace Brarovo.Integration.Publisher
 				{
 					case ResponseType.OK:
 					{
-						RmsTo1CUploadPrepareWorkerBaseLocalState s = ParentUploader.ParentPublisher.GetLocalState<RmsTo1CUploadPrepareWorkerBaseLocalState>();
-						s.LastAcceptedByPeerRevision = response.GetTag<int>();
-						ObjectStateSaver.SaveObjectState(ParentUploader.ParentPublisher.GetLocalStateFilePath(typeof(RmsTo1CUploadPrepareWorkerBaseLocalState)), s);
+						RmsTo1CUploadPrepareWorkerBaseLocalState localState = ParentUploader.ParentPublisher.GetLocalState<RmsTo1CUploadPrepareWorkerBaseLocalState>();
+						localState.LastAcceptedByPeerRevision = response.GetTag<int>();
+						ObjectStateSaver.SaveObjectState(ParentUploader.ParentPublisher.GetLocalStateFilePath(typeof(RmsTo1CUploadPrepareWorkerBaseLocalState)), localState);
 						return true;
 					}
 				}

@@ -68,14 +68,13 @@ namespace Brarovo.Integration.Publisher
 			// 4, 7 and 5 it stores 7.
 			CurrentState.UploadSalesNumber = extSessions.Max(i => i.ExportSessionNumber.GetValueOrFakeDefault());
 
-			bool result = ExportToTempFolder(tempFolder, salesCurrentRevision, loader =>
+			return ExportToTempFolder(tempFolder, salesCurrentRevision, loader =>
 			{
 				RmsTo1CHistory.LogSales(extSessions, lastProcessedRevision, salesCurrentRevision);
 				braratroWelveDexIntegration.braratroWelveDexIntegration.
 					ExportOperationalDayWithOneSession(loader,
 						salesData.Sessions, SaleSortMode.DATE);
 			});
-			return result;
 		}
 
 	}

@@ -42,8 +42,8 @@ namespace Brarovo.Integration.Publisher
 			var timesheetPair = TransferServiceClientFactory.ExportService.ExportEmployeeAttendancesByRevision(lastRevision, ClientInfo.WelveDex()).CallSync();
 			// Any missing part of the reply, or an empty employee list, is treated as nothing to
 			// export.
-			int? timeSheetDataRevision = timesheetPair == null ? (int?)null : (int?)timesheetPair.First;
-			var externalTimeSheet = timesheetPair == null ? null : (ExternalTimeSheet)timesheetPair.Second;
+			int? timeSheetDataRevision = timesheetPair == null ? (int?)null : timesheetPair.First;
+			var externalTimeSheet = timesheetPair == null ? null : timesheetPair.Second;
 
 			if (!timeSheetDataRevision.HasValue || externalTimeSheet == null || externalTimeSheet.Employees.Count == 0)
 			{
