@@ -53,11 +53,11 @@ namespace Brarovo.Integration.Publisher
 			// throws.
 			Settings = settings as RKeeperFromChainDownloaderDataProcessorSettings;
 
-			var temp = Settings.AlertRecipients.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+			var recipients = Settings.AlertRecipients.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
-			AlertRecipients = new List<string>(temp.Length);
+			AlertRecipients = new List<string>(recipients.Length);
 
-			foreach (string recipient in temp)
+			foreach (string recipient in recipients)
 			{
 				AlertRecipients.Add(recipient.Trim().TrimStart(new char[] { '\\' }));
 			}
