@@ -65,7 +65,7 @@ namespace Brarovo.Integration.Publisher
 		{
 			get
 			{
-				return "CH_BRARATRO_MN.xml";
+				return BriroZaConstants._1C_TO_RMS_MENU_FILE_NAME;
 			}
 		}
 	}

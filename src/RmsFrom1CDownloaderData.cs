@@ -42,14 +42,14 @@ namespace Brarovo.Integration.Publisher
 
 		void IXmlStored.Load(XmlNode parentSettingsNode)
 		{
-			var main = parentSettingsNode.SelectSingleNode("rmsFrom1CDownloaderDataProcessorSettings");
+			var main = parentSettingsNode.SelectSingleNode(AlvoVelSettingsXmlConstants.RMS_FROM_1C_DOWNLOADER_DATA_PROCESSOR_ROOT_NODE);
 			RmsConnection = new RemoteResourceSettings();
 			RmsConnection.Load(main.SelectSingleNode("braratroRMSConnection"));
 		}
 
 		void IXmlStored.Save(XmlNode settingsNode)
 		{
-			var main = settingsNode.SetNode("rmsFrom1CDownloaderDataProcessorSettings");
+			var main = settingsNode.SetNode(AlvoVelSettingsXmlConstants.RMS_FROM_1C_DOWNLOADER_DATA_PROCESSOR_ROOT_NODE);
 			main = main.SetNode("braratroRMSConnection");
 			RmsConnection.Save(main);
 		}
@@ -79,13 +79,13 @@ namespace Brarovo.Integration.Publisher
 
 		public void Load(XmlNode parentSettingsNode)
 		{
-			var main = parentSettingsNode.SelectSingleNode("_1CFromRmsDownloaderDataProcessorSettings");
-			CryptOnPublish = main.GetAttrValue("cryptOnPublish", true);
+			var main = parentSettingsNode.SelectSingleNode(AlvoVelSettingsXmlConstants._1C_FROM_RMS_DOWNLOADER_DATA_PROCESSOR_SETTINGS_NODE);
+			CryptOnPublish = main.GetAttrValue(AlvoVelSettingsXmlConstants.CRYPT_ON_PUBLISH, true);
 		}
 
 		public void Save(XmlNode settingsNode)
 		{
-			settingsNode.SetNode("_1CFromRmsDownloaderDataProcessorSettings").SetAttribute("cryptOnPublish", CryptOnPublish.ToString());
+			settingsNode.SetNode(AlvoVelSettingsXmlConstants._1C_FROM_RMS_DOWNLOADER_DATA_PROCESSOR_SETTINGS_NODE).SetAttribute(AlvoVelSettingsXmlConstants.CRYPT_ON_PUBLISH, CryptOnPublish.ToString());
 		}
 
 		#endregion
@@ -120,7 +120,7 @@ namespace Brarovo.Integration.Publisher
 
 		void IXmlStored.Load(XmlNode parentSettingsNode)
 		{
-			var main = parentSettingsNode.SelectSingleNode("rmsTo1CUploadPrepareWorkerSettings");
+			var main = parentSettingsNode.SelectSingleNode(AlvoVelSettingsXmlConstants.RMS_TO_1C_UPLOAD_PREPARE_WORKER_SETTINGS_NODE);
 			RmsConnection = new RemoteResourceSettings();
 			RmsConnection.Load(main.SelectSingleNode("braratroRMSConnection"));
 			AutoCorrectIds = main.GetAttrValue("autoCorrectIds", false);
@@ -128,7 +128,7 @@ namespace Brarovo.Integration.Publisher
 
 		void IXmlStored.Save(XmlNode settingsNode)
 		{
-			var main = settingsNode.SetNode("rmsTo1CUploadPrepareWorkerSettings");
+			var main = settingsNode.SetNode(AlvoVelSettingsXmlConstants.RMS_TO_1C_UPLOAD_PREPARE_WORKER_SETTINGS_NODE);
 			main.SetAttribute("autoCorrectIds", AutoCorrectIds.ToString());
 			main = main.SetNode("braratroRMSConnection");
 			RmsConnection.Save(main);
@@ -159,13 +159,13 @@ namespace Brarovo.Integration.Publisher
 
 		public void Load(XmlNode parentSettingsNode)
 		{
-			var main = parentSettingsNode.SelectSingleNode("_1CToRmsUploadPrepareWorkerSettings");
-			ExportFolder = main.GetAttrValue("exportFolder", string.Empty);
+			var main = parentSettingsNode.SelectSingleNode(AlvoVelSettingsXmlConstants._1C_TO_RMS_UPLOAD_PREPARE_WORKER_SETTINGS_NODE);
+			ExportFolder = main.GetAttrValue(AlvoVelSettingsXmlConstants.EXPORT_FOLDER, string.Empty);
 		}
 
 		public void Save(XmlNode settingsNode)
 		{
-			settingsNode.SetNode("_1CToRmsUploadPrepareWorkerSettings").SetAttribute("exportFolder", ExportFolder);
+			settingsNode.SetNode(AlvoVelSettingsXmlConstants._1C_TO_RMS_UPLOAD_PREPARE_WORKER_SETTINGS_NODE).SetAttribute(AlvoVelSettingsXmlConstants.EXPORT_FOLDER, ExportFolder);
 		}
 
 		#endregion
@@ -192,14 +192,14 @@ namespace Brarovo.Integration.Publisher
 
 		void IXmlStored.Load(XmlNode parentSettingsNode)
 		{
-			var main = parentSettingsNode.SelectSingleNode("rKeeperTo1CUploadPrepareWorkerSettings");
-			IntermediateExportFolder = main.GetAttrValue("intermediateExportFolder", string.Empty);
+			var main = parentSettingsNode.SelectSingleNode(AlvoVelSettingsXmlConstants.RKEEPER_TO_1C_UPLOAD_PREPARE_WORKER_SETTINGS_NODE);
+			IntermediateExportFolder = main.GetAttrValue(AlvoVelSettingsXmlConstants.INTERMEDIATE_EXPORT_FOLDER, string.Empty);
 		}
 
 		void IXmlStored.Save(XmlNode settingsNode)
 		{
-			var main = settingsNode.SetNode("rKeeperTo1CUploadPrepareWorkerSettings");
-			main.SetAttribute("intermediateExportFolder", IntermediateExportFolder);
+			var main = settingsNode.SetNode(AlvoVelSettingsXmlConstants.RKEEPER_TO_1C_UPLOAD_PREPARE_WORKER_SETTINGS_NODE);
+			main.SetAttribute(AlvoVelSettingsXmlConstants.INTERMEDIATE_EXPORT_FOLDER, IntermediateExportFolder);
 		}
 
 		#endregion
@@ -861,7 +861,7 @@ namespace Brarovo.Integration.Publisher
 		/// </summary>
 		public override string ExportFileName
 		{
-			get { return "CH_BRARATRO_MN.xml"; }
+			get { return BriroZaConstants._1C_TO_RMS_MENU_FILE_NAME; }
 		}
 
 		/// <summary>

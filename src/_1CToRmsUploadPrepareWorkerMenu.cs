@@ -9,7 +9,7 @@ namespace Brarovo.Integration.Publisher
 		{
 			get
 			{
-				return "CH_BRARATRO_MN.xml";
+				return BriroZaConstants._1C_TO_RMS_MENU_FILE_NAME;
 			}
 		}
 
