@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
 {
-	/// <summary>Jobs 1 to 4: menus, staff and other files from the accounting system into the server.</summary>
+	/// <summary>Menus, staff and other files from the accounting system into the server.</summary>
 	public class AccountingToRmsTests
 	{
 		private const string MENU = "<Menu><Items><MenuItem Number='1' Name='Cappuccino' Price='200' /></Items></Menu>";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
 {
-	/// <summary>Jobs 11, 12 and 15: the Chain side's menus and external sales.</summary>
+	/// <summary>The Chain side's menus and external sales.</summary>
 	public class ChainTests
 	{
 		private static string Settings(Bench bench) => "<rmsTo1CUploadPrepareWorkerSettings>" + bench.Connection + "</rmsTo1CUploadPrepareWorkerSettings>";

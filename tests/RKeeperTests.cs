@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
 {
-	/// <summary>Job 13: sales from the RKeeper database to the accounting system; and the RKeeper menu queue.</summary>
+	/// <summary>Sales from the RKeeper database to the accounting system; and the RKeeper menu queue.</summary>
 	public class RKeeperTests
 	{
 		[Fact]

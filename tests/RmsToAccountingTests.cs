@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
 {
-	/// <summary>Jobs 5 to 10: sales and attendance from the server to the accounting system.</summary>
+	/// <summary>Sales and attendance from the server to the accounting system.</summary>
 	public class RmsToAccountingTests
 	{
 		private static string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyyMMdd");

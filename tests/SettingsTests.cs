@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Brarovo.Integration.Publisher.Tests
 {
-	/// <summary>Job 14: settings load from the configuration, and what Save writes loads back the same.</summary>
+	/// <summary>Settings load from the configuration, and what Save writes loads back the same.</summary>
 	public class SettingsTests
 	{
 		[Theory]
